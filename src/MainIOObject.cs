@@ -34,7 +34,7 @@ namespace LMS511
             if(strs.Length==2)
                 Start(strs[0], Int32.Parse(strs[1]));
             else
-                Start(strs[0]);
+                Start(strs[0], 2112);
         }
 
         public byte[] StringToHex(string str)

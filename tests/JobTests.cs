@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Threading;
+using LMS511;
+using LMS511Device;
+using Xunit;
+
+public class JobTests
+{
+    static readonly int[] Distances = { 1000, 0, 1200, 90000, 1500 };
+
+    // Polls for up to 10 s.
+    static void WaitFor(Func<bool> done)
+    {
+        for (var t = 0; t < 200 && !done(); t++)
+            Thread.Sleep(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void NewScansBecomeFilteredPoints()
+    {
+        new Device(-5, 0.5, Distances).Listen(21120);
+        var lidar = Program.Start(new[] { "127.0.0.1:21120", "-4", "10", "0", "80000", "mirror" });
+        WaitFor(() => lidar.frame >= 3);
+        Assert.Equal(new[] { "5:1000", "4:1200", "3:1500" }, lidar.cachedLidar.Select(p => $"{p.th}:{p.d}"));
+        // Repeated scans are skipped, so frames never outnumber the scans counted.
+        Assert.True(lidar.frame <= lidar.scanC);
+    }
+
+    [Fact]
+    public void ReconnectsAfterFailure()
+    {
+        var lidar = Program.Start(new[] { "127.0.0.1:21121" });
+        WaitFor(() => lidar.ConnectTimes >= 2);
+        new Device(-5, 0.5, Distances).Listen(21121);
+        WaitFor(() => lidar.frame > 0);
+    }
+
+    [Fact]
+    public void AddressWithoutPortUsesDefaultPort()
+    {
+        new Device(-5, 0.5, Distances).Listen(2112);
+        var lidar = Program.Start(new[] { "127.0.0.1" });
+        WaitFor(() => lidar.frame > 0);
+        Assert.Equal(4, lidar.cachedLidar.Length);
+    }
+
+    [Fact]
+    public void RequestIsScanDataTelegram()
+    {
+        var bytes = new MainIOObject().StringToHex("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
+        Assert.Equal("\x02sRN LMDscandata\x03", System.Text.Encoding.ASCII.GetString(bytes));
+    }
+}
