@@ -47,8 +47,8 @@ namespace LMS511
             var command = StringToHex("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
 
             Console.WriteLine("Start connect to LMS511");
-            TcpClient tc = new TcpClient(_ip, _port);
-            short dcnt_old = 0;
+            using TcpClient tc = new TcpClient(_ip, _port);
+            short? dcnt_old = null;
             var ns = tc.GetStream();
             var buf = new byte[1024*10];
             var tm = DateTime.Now;
@@ -57,9 +57,14 @@ namespace LMS511
                 ns.Write(command, 0, command.Length);
                 var i = ns.Read(buf, 0, 1024 * 10);
                 // A reply can arrive over several reads, so reading continues at offset i until
-                // the last byte received is 0x03.
+                // the last byte received is 0x03; a closed peer or a full buffer ends it with an error.
                 while (buf[i - 1] != 0x3)
-                    i += ns.Read(buf, i, buf.Length - i);
+                {
+                    var n = ns.Read(buf, i, buf.Length - i);
+                    if (n == 0)
+                        throw new System.IO.IOException("No 0x03 before the reply ended or filled the buffer");
+                    i += n;
+                }
 
                 var messages = Encoding.ASCII.GetString(buf, 0, i).Split(' ').ToArray();
                 short dcnt = (short)Convert.ToInt32(messages[8], 16);
@@ -71,9 +76,9 @@ namespace LMS511
                     continue;
                 }
                 
-                // Adding the difference counts scans missed between polls; old 10 and new 13 adds
-                // 3.
-                scanC += (dcnt - dcnt_old);
+                // Adding the 16-bit difference counts scans missed between polls; old 10 and new 13
+                // adds 3. The first scan after connecting adds 1.
+                scanC += dcnt_old == null ? 1 : (short)(dcnt - dcnt_old);
                 dcnt_old = dcnt;
                 var angStart = Convert.ToInt32(messages[23], 16) / 10000.0f;
                 var resolution = Convert.ToInt32(messages[24], 16) / 10000.0f;
@@ -123,7 +128,7 @@ namespace LMS511
                         Thread.Sleep(1000);
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
     }
 }

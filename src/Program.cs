@@ -1,3 +1,5 @@
+using System.Threading;
+
 namespace LMS511
 {
     class Program
@@ -5,6 +7,8 @@ namespace LMS511
         static void Main(string[] args)
         {
             Start(args);
+            // The reader is a background thread, so the program waits here.
+            Thread.Sleep(Timeout.Infinite);
         }
 
         // host[:port] [angleStart angleEnd minDist maxDist [mirror]]

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using LMS511;
 using LMS511Device;
@@ -35,6 +37,28 @@ public class JobTests
         WaitFor(() => lidar.ConnectTimes >= 2);
         new Device(-5, 0.5, Distances).Listen(21121);
         WaitFor(() => lidar.frame > 0);
+    }
+
+    [Fact]
+    public void CutOrMalformedReplyReconnectsAndClosesSocket()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 21122);
+        server.Start();
+        var lidar = Program.Start(new[] { "127.0.0.1:21122" });
+        // A reply cut before its 0x03 ends the read and reconnects.
+        using (var cut = server.AcceptTcpClient())
+        {
+            cut.GetStream().Read(new byte[64], 0, 64);
+            cut.GetStream().Write(new byte[] { 0x02, 0x61 }, 0, 2);
+        }
+        WaitFor(() => lidar.ConnectTimes >= 2);
+        // After a malformed reply the client closes its socket before reconnecting.
+        using var malformed = server.AcceptTcpClient();
+        var ns = malformed.GetStream();
+        ns.Read(new byte[64], 0, 64);
+        ns.Write(new byte[] { 0x02, 0x78, 0x03 }, 0, 3);
+        ns.ReadTimeout = 3000;
+        Assert.Equal(0, ns.Read(new byte[64], 0, 64));
     }
 
     [Fact]
