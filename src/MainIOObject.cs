@@ -37,14 +37,14 @@ namespace LMS511
                 Start(strs[0], 2112);
         }
 
-        public byte[] StringToHex(string str)
+        public byte[] HexToBytes(string str)
         {
             return str.Split(' ').Select(s => (byte)Convert.ToInt16(s, 16)).ToArray();
         }
 
         public void Loop()
         {
-            var command = StringToHex("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
+            var command = HexToBytes("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
 
             Console.WriteLine("Start connect to LMS511");
             using TcpClient tc = new TcpClient(_ip, _port);

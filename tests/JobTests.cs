@@ -73,7 +73,7 @@ public class JobTests
     [Fact]
     public void RequestIsScanDataTelegram()
     {
-        var bytes = new MainIOObject().StringToHex("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
+        var bytes = new MainIOObject().HexToBytes("02 73 52 4E 20 4C 4D 44 73 63 61 6E 64 61 74 61 03");
         Assert.Equal("\x02sRN LMDscandata\x03", System.Text.Encoding.ASCII.GetString(bytes));
     }
 }
