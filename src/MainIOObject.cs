@@ -55,7 +55,7 @@ namespace LMS511
 
             while (true) {
                 ns.Write(command, 0, command.Length);
-                var i = ns.Read(buf, 0, 1024 * 10);
+                var i = ns.Read(buf, 0, buf.Length);
                 // A reply can arrive over several reads, so reading continues at offset i until
                 // the last byte received is 0x03; a closed peer or a full buffer ends it with an error.
                 while (buf[i - 1] != 0x3)
