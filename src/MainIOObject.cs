@@ -66,7 +66,7 @@ namespace LMS511
                     i += n;
                 }
 
-                var messages = Encoding.ASCII.GetString(buf, 0, i).Split(' ').ToArray();
+                var messages = Encoding.ASCII.GetString(buf, 0, i).Split(' ');
                 short dcnt = (short)Convert.ToInt32(messages[8], 16);
                 // An unchanged counter means the same scan again, so it is skipped and the request
                 // repeated after 1 ms.
