@@ -57,7 +57,8 @@ namespace LMS511
                 ns.Write(command, 0, command.Length);
                 var i = ns.Read(buf, 0, buf.Length);
                 // A reply can arrive over several reads, so reading continues at offset i until
-                // the last byte received is 0x03; a closed peer or a full buffer ends it with an error.
+                // the last byte received is 0x03.
+                // A closed peer or a full buffer ends it with an error.
                 while (buf[i - 1] != 0x3)
                 {
                     var n = ns.Read(buf, i, buf.Length - i);
@@ -76,8 +77,9 @@ namespace LMS511
                     continue;
                 }
                 
-                // Adding the 16-bit difference counts scans missed between polls; old 10 and new 13
-                // adds 3. The first scan after connecting adds 1.
+                // Adding the difference counts scans missed between polls; old 10 and new 13 adds
+                // 3.
+                // The difference is taken in 16 bits, and the first scan after connecting adds 1.
                 scanC += dcnt_old == null ? 1 : (short)(dcnt - dcnt_old);
                 dcnt_old = dcnt;
                 var angStart = Convert.ToInt32(messages[23], 16) / 10000.0f;
