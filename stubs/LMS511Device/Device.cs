@@ -4,6 +4,7 @@
  * and distances; the scan counter advances one step every 40 ms.
  */
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -32,7 +33,8 @@ namespace LMS511Device
                 while (true)
                 {
                     var client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    // A client that goes away ends only its own thread.
+                    new Thread(() => { try { Serve(client); } catch (IOException) { } }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
         }
